@@ -101,14 +101,14 @@ namespace COISkylines
 
     static class ModLog
     {
-        public static void Warning(string message) => Log.Warning("[COI Skylines - Linked Cities] " + message);
+        public static void Warning(string message) => Log.Warning(ModConstants.LogPrefix + message);
 
-        public static void Error(string message) => Log.Error("[COI Skylines - Linked Cities] " + message);
+        public static void Error(string message) => Log.Error(ModConstants.LogPrefix + message);
 
         /// <summary>
         /// A null exception is replaced so logging itself never fails.
         /// </summary>
         public static void Exception(Exception exception, string message)
-            => Log.Exception(exception ?? new Exception("Unknown exception."), "[COI Skylines - Linked Cities] " + message);
+            => Log.Exception(exception ?? new Exception("Unknown exception."), ModConstants.LogPrefix + message);
     }
 }
